@@ -1,0 +1,10 @@
+using System.ServiceModel.Channels;
+
+namespace VALNEVIK.Huxley.ServiceModel.Proxy
+{
+    // intended for internal use only
+    internal interface IServiceProxyFactory
+    {
+        IChannel CreateServiceProxy();
+    }
+}
