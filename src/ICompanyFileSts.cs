@@ -7,7 +7,7 @@ namespace VALNEVIK.Huxley.ServiceModel
     /// Company file sign-in contract; the returned Guids are login session ids.
     /// </summary>
     [ServiceContract]
-    public interface ICompanyFileSts
+    public interface ICompanyFileSts : IDisposable
     {
         [OperationContract]
         Guid Authenticate(Guid companyFileId, string cfUsername, string cfPassword);

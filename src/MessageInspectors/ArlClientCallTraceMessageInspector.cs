@@ -9,7 +9,6 @@ using VALNEVIK.Huxley.Utilities.Context;
 using VALNEVIK.Huxley.Utilities.Extensions;
 using VALNEVIK.Huxley.Utilities.OAuth;
 using VALNEVIK.Huxley.Utilities.ServiceContext;
-using VALNEVIK.Huxley.Utilities.Web;
 using VALNEVIK.Huxley.VersionIndependent.Utilities.Logging;
 
 namespace VALNEVIK.Huxley.ServiceModel.MessageInspectors

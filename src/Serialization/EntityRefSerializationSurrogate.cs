@@ -63,6 +63,10 @@ namespace VALNEVIK.Huxley.ServiceModel.Serialization
 
         static void EnsureEntityRef(SerializationInfo info)
         {
+            if (!info.ObjectType.IsEntityRef())
+            {
+                throw new ArgumentException(info.ObjectType + " is not an EntityRef<>.", nameof(info));
+            }
         }
     }
 }

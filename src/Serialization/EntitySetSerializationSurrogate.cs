@@ -55,6 +55,10 @@ namespace VALNEVIK.Huxley.ServiceModel.Serialization
 
         static void EnsureEntitySet(SerializationInfo info)
         {
+            if (!info.ObjectType.IsEntitySet())
+            {
+                throw new ArgumentException(info.ObjectType + " is not an EntitySet<>.", nameof(info));
+            }
         }
 
         static bool HasLoadedOrAssignedValues(object obj, Type objectType)

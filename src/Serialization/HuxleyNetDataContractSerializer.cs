@@ -120,7 +120,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Serialization
 
         private static ISurrogateSelector CreateSurrogateSelector()
         {
-            return new SurrogateSelector();
+            return new SerializationSurrogateSelector();
         }
 
         public object Deserialize(Stream stream)
