@@ -7,6 +7,7 @@ using System.ServiceModel.Dispatcher;
 using AR.Common.Configuration;
 using VALNEVIK.Huxley.ServiceModel.Common;
 using VALNEVIK.Huxley.ServiceModel.Compression;
+using VALNEVIK.Huxley.ServiceModel.ErrorHandling;
 using VALNEVIK.Huxley.ServiceModel.MessageInspectors;
 using VALNEVIK.Huxley.Utilities;
 using VALNEVIK.Huxley.Utilities.Context;
@@ -33,6 +34,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Behavior
         public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection bindingParameters)
         {
             ReplaceSerializer(endpoint);
+            FaultReplyBindingElement.Apply(endpoint);
         }
 
         public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime)
@@ -80,6 +82,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Behavior
             clientRuntime.MessageInspectors.Add(new NetworkModeMessageInspector(_serviceContext));
 
             AddClientErrorMessageInspector(clientRuntime);
+            FaultReplyBindingElement.Attach(endpoint, clientRuntime.MessageInspectors);
         }
 
         private ICompanyFileSts CreateCompanyFileStsClient(string companyFileStsUrl,

@@ -17,9 +17,9 @@ namespace VALNEVIK.Huxley.ServiceModel.Common
             foreach (var ed in endpoint.Contract.Operations)
             {
                 var operationBehavior = ed.Behaviors.Find<DataContractSerializerOperationBehavior>();
-                if (operationBehavior == null) continue;
-                var index = ed.Behaviors.IndexOf(operationBehavior);
-                ed.Behaviors.Remove(operationBehavior);
+                // Mono's operations carry none until one is added; there it goes at the end.
+                var index = operationBehavior == null ? ed.Behaviors.Count : ed.Behaviors.IndexOf(operationBehavior);
+                if (operationBehavior != null) ed.Behaviors.Remove(operationBehavior);
                 operationBehavior = new NetDataContractSerializerOperationBehavior(ed);
                 ed.Behaviors.Insert(index, operationBehavior);
                 operationBehavior.MaxItemsInObjectGraph = int.MaxValue;

@@ -35,6 +35,10 @@ namespace VALNEVIK.Huxley.ServiceModel.ErrorHandling
         /// <returns></returns>
         bool IErrorHandler.HandleError(Exception error)
 		{
+			// Mono hands this method the TargetInvocationException that wraps the service's exception.
+			if (error is System.Reflection.TargetInvocationException && error.InnerException != null)
+				error = error.InnerException;
+
 			if (_watcher.IsExceptionValidToLog(error))
 				WriteToLog(error);
 

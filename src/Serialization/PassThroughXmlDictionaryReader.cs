@@ -69,6 +69,14 @@ namespace VALNEVIK.Huxley.ServiceModel.Serialization
 
         public override void ResolveEntity() => _inner.ResolveEntity();
 
+        public override string ReadContentAsString() => _inner.ReadContentAsString();
+
+        public override byte[] ReadContentAsBase64() => _inner.ReadContentAsBase64();
+
+        public override bool CanReadValueChunk => _inner.CanReadValueChunk;
+
+        public override int ReadValueChunk(char[] buffer, int index, int count) => _inner.ReadValueChunk(buffer, index, count);
+
         public override bool IsStartElement(XmlDictionaryString localName, XmlDictionaryString namespaceUri) => _inner.IsStartElement(localName, namespaceUri);
 
         public override bool IsLocalName(XmlDictionaryString localName) => _inner.IsLocalName(localName);
