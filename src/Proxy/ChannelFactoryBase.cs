@@ -105,7 +105,11 @@ namespace VALNEVIK.Huxley.ServiceModel.Proxy
 
         IChannel IServiceProxyFactory.CreateServiceProxy()
         {
-            return CreateServiceProxyCore();
+            var channel = CreateServiceProxyCore();
+            // Mono closes the factory's channel stack with any one of its channels, so the next
+            // channel gets a new factory.
+            channel.Closed += (sender, e) => channelFactory = null;
+            return channel;
         }
 
         protected string GetWebServiceName()

@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Net;
+using System.Net.Sockets;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Description;
+using VALNEVIK.Huxley.API;
+using VALNEVIK.Huxley.ServiceModel.Common;
+
+namespace System.Data.SqlServerCe
+{
+    /// <summary>Recognised by its type's name, as the SQL CE provider's exception is.</summary>
+    public class SqlCeException : Exception
+    {
+        public SqlCeException(string message) : base(message)
+        {
+        }
+    }
+}
+
+namespace VALNEVIK.Huxley.ServiceModel.Tests
+{
+    [ServiceContract]
+    public interface IGatewayService
+    {
+        [OperationContract]
+        string Dispatch(string name);
+    }
+
+    /// <summary>Records what each call received; "missing" is refused with a product exception.</summary>
+    public class GatewayService : IGatewayService
+    {
+        public static readonly List<Dictionary<string, string>> Calls = new List<Dictionary<string, string>>();
+
+        public string Dispatch(string name)
+        {
+            var call = new Dictionary<string, string>();
+            var headers = OperationContext.Current.IncomingMessageHeaders;
+            foreach (var header in new[] { "ClientTime", "CompanyFile", "SessionToken", "ApplicationLicenceXml", "ClientVersion" })
+            {
+                var index = headers.FindHeader(header, HuxleyServiceMessageHeaders.Namespace);
+                if (index >= 0)
+                {
+                    call[header] = headers.GetReaderAtHeader(index).ReadElementContentAsString();
+                }
+            }
+
+            var http = (HttpRequestMessageProperty)OperationContext.Current.IncomingMessageProperties[HttpRequestMessageProperty.Name];
+            foreach (var header in new[] { "Authorization", "User-Agent", "x-myobarl-calltraceid", "x-myobarl-cfid", "x-myobarl-cflsid" })
+            {
+                if (http.Headers[header] != null)
+                {
+                    call[header] = http.Headers[header];
+                }
+            }
+
+            call["SessionId"] = CallSessionOperationContext.Current.SessionId;
+            call["Address"] = OperationContext.Current.IncomingMessageHeaders.To.AbsolutePath;
+            lock (Calls)
+            {
+                Calls.Add(call);
+            }
+
+            if (name == "missing")
+            {
+                throw new HuxleyDataNotFoundException("No record is named 'missing'.");
+            }
+            return "Hello, " + name;
+        }
+    }
+
+    public static class TestSupport
+    {
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>Hosts the service on localhost at the address, with the endpoint behaviors given.</summary>
+        public static ServiceHost Host<TService, TContract>(string address, params IEndpointBehavior[] behaviors)
+        {
+            var host = new ServiceHost(typeof(TService));
+            var endpoint = host.AddServiceEndpoint(typeof(TContract), new BasicHttpBinding(), address);
+            foreach (var behavior in behaviors)
+            {
+                endpoint.Behaviors.Add(behavior);
+            }
+            host.Open();
+            return host;
+        }
+
+        /// <summary>Sets an appSettings value of this test run's configuration, or removes it for null.</summary>
+        public static void SetAppSetting(string key, string value)
+        {
+            var configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            configuration.AppSettings.Settings.Remove(key);
+            if (value != null)
+            {
+                configuration.AppSettings.Settings.Add(key, value);
+            }
+            configuration.Save(ConfigurationSaveMode.Modified);
+            ConfigurationManager.RefreshSection("appSettings");
+        }
+    }
+}
