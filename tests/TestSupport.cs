@@ -12,9 +12,14 @@ using VALNEVIK.Huxley.ServiceModel.Common;
 namespace System.Data.SqlServerCe
 {
     /// <summary>Recognised by its type's name, as the SQL CE provider's exception is.</summary>
+    [Serializable]
     public class SqlCeException : Exception
     {
         public SqlCeException(string message) : base(message)
+        {
+        }
+
+        protected SqlCeException(Runtime.Serialization.SerializationInfo info, Runtime.Serialization.StreamingContext context) : base(info, context)
         {
         }
     }
