@@ -5,6 +5,7 @@ using Xunit;
 
 namespace VALNEVIK.Huxley.ServiceModel.Tests
 {
+    [Collection("Services")]
     public class CloudContextTests
     {
         [Fact]

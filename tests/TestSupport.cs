@@ -114,3 +114,63 @@ namespace VALNEVIK.Huxley.ServiceModel.Tests
         }
     }
 }
+
+namespace VALNEVIK.Huxley.ServiceModel.Tests
+{
+    using System.Linq;
+    using VALNEVIK.Huxley.Utilities.Context;
+    using VALNEVIK.Huxley.VersionIndependent.Utilities.Logging;
+
+    /// <summary>Settings given by the test instead of app.config.</summary>
+    public class FixedConfiguration : IConfigurationHelper
+    {
+        private readonly Dictionary<string, string> _settings;
+
+        public FixedConfiguration(bool oAuth, params string[] keyValues)
+        {
+            OAuth = oAuth;
+            _settings = Enumerable.Range(0, keyValues.Length / 2).ToDictionary(i => keyValues[2 * i], i => keyValues[2 * i + 1]);
+        }
+
+        public bool OAuth { get; }
+
+        public bool GetOAuthFeatureSwitch() => OAuth;
+
+        public string GetAppSetting(string key) => _settings.TryGetValue(key, out var value) ? value : null;
+    }
+
+    public class RecordingLogger : ILogger
+    {
+        public readonly List<string> Lines = new List<string>();
+
+        public void Debug(string format, params object[] args) => Lines.Add(string.Format(format, args));
+
+        public void Information(string format, params object[] args) => Lines.Add(string.Format(format, args));
+
+        public void InformationException(string message, Exception e) => Lines.Add(message);
+
+        public void ErrorException(string message, Exception e) => Lines.Add(message);
+    }
+
+    /// <summary>Counts the sign-ins asked of it.</summary>
+    public class CountingCompanyFileSts : ICompanyFileSts
+    {
+        public readonly List<string> Calls = new List<string>();
+
+        public Guid Authenticate(Guid companyFileId, string cfUsername, string cfPassword)
+        {
+            Calls.Add("Authenticate " + cfUsername);
+            return Guid.NewGuid();
+        }
+
+        public void Refresh(Guid loginSessionId, Guid companyFileId) => Calls.Add("Refresh " + loginSessionId);
+
+        public Guid AuthenticateUsingMydot(Guid companyFileId, string mydotIdentity)
+        {
+            Calls.Add("AuthenticateUsingMydot " + mydotIdentity);
+            return Guid.NewGuid();
+        }
+
+        public void Dispose() => Calls.Add("Dispose");
+    }
+}
