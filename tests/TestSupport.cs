@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
@@ -100,18 +99,6 @@ namespace VALNEVIK.Huxley.ServiceModel.Tests
             return host;
         }
 
-        /// <summary>Sets an appSettings value of this test run's configuration, or removes it for null.</summary>
-        public static void SetAppSetting(string key, string value)
-        {
-            var configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            configuration.AppSettings.Settings.Remove(key);
-            if (value != null)
-            {
-                configuration.AppSettings.Settings.Add(key, value);
-            }
-            configuration.Save(ConfigurationSaveMode.Modified);
-            ConfigurationManager.RefreshSection("appSettings");
-        }
     }
 }
 
