@@ -16,7 +16,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Compression
             {
                 // This is used to ignore small elements in xml documents and not bother to compress them.
                 var adj = new AttributeTwoWayMap();
-                var attr = adj.GetReverseList().OrderBy(s => s.Key);
+                var attr = adj.GetReverseList().OrderBy(s => s.Key.Length);
                 var top = attr.First();
                 startAt = top.Key.Length;
             }
