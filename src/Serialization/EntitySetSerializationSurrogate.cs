@@ -30,7 +30,10 @@ namespace VALNEVIK.Huxley.ServiceModel.Serialization
             // empty set was loaded or never fetched.
             info.AddValue("isLoaded", GetPrivateFieldValue<bool>(obj, info.ObjectType, "isLoaded"));
             info.AddValue("isModified", GetPrivateFieldValue<bool>(obj, info.ObjectType, "isModified"));
-            info.AddValue("items", items, items.GetType());
+            // Mono's NetDataContractSerializer reads back only an array typed by its items.
+            var typedItems = Array.CreateInstance(info.ObjectType.GetGenericArguments().First(), items.Length);
+            items.CopyTo(typedItems, 0);
+            info.AddValue("items", typedItems, typedItems.GetType());
         }
 
         public object SetObjectData(object obj, SerializationInfo info, StreamingContext context, ISurrogateSelector selector)
