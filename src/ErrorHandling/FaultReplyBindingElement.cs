@@ -67,13 +67,11 @@ namespace VALNEVIK.Huxley.ServiceModel.ErrorHandling
             return (IChannelFactory<TChannel>)(object)new FaultReplyChannelFactory(context.BuildInnerChannelFactory<IRequestChannel>(), this);
         }
 
-        private void HandleFault(Message request, ref Message reply)
+        private IClientMessageInspector[] FaultInspectors()
         {
-            foreach (var inspector in (_source.Inspectors ?? new IClientMessageInspector[0]).Where(i => i is ExceptionHandingClientMessageInspector || i is TypedWireExceptionHandlingClientMessageInspector).ToArray())
-            {
-                var correlationState = inspector.BeforeSendRequest(ref request, null);
-                inspector.AfterReceiveReply(ref reply, correlationState);
-            }
+            return (_source.Inspectors ?? new IClientMessageInspector[0])
+                .Where(i => i is ExceptionHandingClientMessageInspector || i is TypedWireExceptionHandlingClientMessageInspector)
+                .ToArray();
         }
 
         private sealed class InspectorSource
@@ -140,11 +138,18 @@ namespace VALNEVIK.Huxley.ServiceModel.ErrorHandling
 
             public Message Request(Message message, TimeSpan timeout)
             {
-                var buffer = message.CreateBufferedCopy(int.MaxValue);
-                var reply = _inner.Request(buffer.CreateMessage(), timeout);
-                if (reply != null && reply.IsFault)
+                // The fault inspectors take their correlation state (the call trace id) from the request.
+                var inspectors = _element.FaultInspectors();
+                var correlationStates = new object[inspectors.Length];
+                for (var i = 0; i < inspectors.Length; i++)
                 {
-                    _element.HandleFault(buffer.CreateMessage(), ref reply);
+                    correlationStates[i] = inspectors[i].BeforeSendRequest(ref message, null);
+                }
+
+                var reply = _inner.Request(message, timeout);
+                for (var i = 0; reply != null && reply.IsFault && i < inspectors.Length; i++)
+                {
+                    inspectors[i].AfterReceiveReply(ref reply, correlationStates[i]);
                 }
                 return reply;
             }
