@@ -75,7 +75,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Example
         {
             var networkContext = new NetworkContext("localhost", port)
             {
-                LibraryPath = "/var/lib/huxley/Clearwater.myo",
+                LibraryPath = "/var/lib/huxley/Clearwater.dat",
                 LoginSessionId = Guid.NewGuid(),
                 ApplicationLicenceXml = "<licence serial=\"123\" />"
             };

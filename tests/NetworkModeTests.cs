@@ -17,7 +17,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Tests
     {
         private readonly NetworkContext _context = new NetworkContext("localhost", TestSupport.FreePort())
         {
-            LibraryPath = "/data/Clearwater.myo",
+            LibraryPath = "/data/Clearwater.dat",
             LoginSessionId = Guid.NewGuid(),
             ApplicationLicenceXml = "<licence />"
         };
@@ -43,7 +43,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Tests
                 Assert.Equal("Hello, ann", CreateProxy().Dispatch("ann"));
 
                 var call = GatewayService.Calls.Last();
-                Assert.Equal("/data/Clearwater.myo", call["CompanyFile"]);
+                Assert.Equal("/data/Clearwater.dat", call["CompanyFile"]);
                 Assert.Equal(_context.LoginSessionId.ToString(), call["SessionToken"]);
                 Assert.Equal("<licence />", call["ApplicationLicenceXml"]);
                 Assert.Equal(_context.HuxleyVersion, call["ClientVersion"]);

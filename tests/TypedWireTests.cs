@@ -73,7 +73,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Tests
     {
         private readonly NetworkContext _context = new NetworkContext("localhost", TestSupport.FreePort())
         {
-            LibraryPath = "/data/Clearwater.myo",
+            LibraryPath = "/data/Clearwater.dat",
             ApplicationLicenceXml = "<licence />"
         };
 
