@@ -12,7 +12,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Compression
             byte[] key = assembly.GetName().GetPublicKeyToken();
             string publicKeyToken = string.Empty;
             for (int i = 0; i < key.Length; i++)
-                publicKeyToken += string.Format("{0:x}", key[i]);
+                publicKeyToken += string.Format("{0:x2}", key[i]);
 
             return publicKeyToken;
         }
