@@ -142,6 +142,20 @@ namespace VALNEVIK.Huxley.ServiceModel.Tests
             Assert.Contains("<_x003C_Name_x003E_k__BackingField ", expanded);
         }
 
+        [Fact]
+        public void XmlTransformerClosesAnEmptyElementWhereItStands()
+        {
+            var xml = "<a xmlns:i=\"http://www.w3.org/2001/XMLSchema-instance\"><b i:nil=\"true\"/><c>x</c></a>";
+
+            Assert.EndsWith("<b i:nil=\"true\" /><c>x</c></a>", Transform(xml, n => n, v => v, false));
+        }
+
+        [Fact]
+        public void PublicKeyTokenHasTwoHexDigitsAByte()
+        {
+            Assert.Equal("b03f5f7f11d50a3a", PublicKeyTokenFinder.GetAssemblyPublicKeyToken(typeof(System.Configuration.ConfigurationManager).Assembly));
+        }
+
         private static string Transform(string xml, Func<string, string> names, Func<string, string> values, bool ignoreShortElements)
         {
             var reader = XmlDictionaryReader.CreateDictionaryReader(XmlReader.Create(new StringReader(xml)));

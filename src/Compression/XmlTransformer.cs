@@ -44,6 +44,12 @@ namespace VALNEVIK.Huxley.ServiceModel.Compression
                                 }
                             }
                         }
+                        // After the attribute loop the reader stands on the last attribute.
+                        xr.MoveToElement();
+                        if (xr.IsEmptyElement)
+                        {
+                            xwriter.WriteEndElement();
+                        }
                         break;
                     case XmlNodeType.EndElement:
                         if (xr.Name == "s:Body")
