@@ -93,13 +93,13 @@ namespace VALNEVIK.Huxley.ServiceModel
 
         public CompanyUserClaimsOAuth(ICollection<Claim> claims)
         {
-            // Every claim must be present, even the optional ones. A claim that is missing or
+            // Every claim but the data-file id must be present. A claim that is missing or
             // appears twice throws.
             this.DbConnectionString = EnsureClaim(claims, "http://valnevik/DBconnection");
             this.CompanyFileId = EnsureGuidClaim(claims, "http://valnevik/CompanyFileId");
-            // A missing data-file id is written as an absent claim by ToClaims, so reading back a
-            // claim set without it throws here.
-            this.CompanyDataFileId = EnsureGuidClaim(claims, "http://valnevik/CompanyFileDataFileId");
+            // A missing data-file id is written as an absent claim by ToClaims, and read back as null.
+            this.CompanyDataFileId = claims.Any(c => c.ClaimType == "http://valnevik/CompanyFileDataFileId")
+                ? EnsureGuidClaim(claims, "http://valnevik/CompanyFileDataFileId") : (Guid?)null;
             this.Username = EnsureClaim(claims, "http://valnevik/UserName");
             this.CompanyFileLoginSession = EnsureGuidClaim(claims, "http://valnevik/CompanyFileSessionId");
             this.FileKeyId = EnsureGuidClaim(claims, "http://valnevik/FileKeyIdentifier");

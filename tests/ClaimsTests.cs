@@ -51,6 +51,9 @@ namespace VALNEVIK.Huxley.ServiceModel.Tests
                     read.FileKeyId, read.FileCreationDate, read.ComplianceRegion, read.ProductCode, read.ProductLevel, read.UIAccessFlags, read.UserAuthenticationId });
             Assert.Equal(new byte[16], read.FileKey);
 
+            var noDataFile = new CompanyUserClaimsOAuth(Guid.NewGuid(), "Data Source=file.sdf", "ann", Guid.NewGuid(), Guid.NewGuid(), null, Created, this);
+            Assert.Null(new CompanyUserClaimsOAuth(noDataFile.ToClaims("issuer").ToList()).CompanyDataFileId);
+
             written.RemoveAll(c => c.ClaimType == "http://valnevik/UserName");
             Assert.Contains("http://valnevik/UserName", Assert.Throws<Exception>(() => new CompanyUserClaimsOAuth(written)).Message);
         }
