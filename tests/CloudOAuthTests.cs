@@ -87,6 +87,17 @@ namespace VALNEVIK.Huxley.ServiceModel.Tests
         }
 
         [Fact]
+        public void SignInFailureReachesTheCallerAsOAuthException()
+        {
+            var context = NewContext(Guid.NewGuid());
+            context.MyUsername = " ";
+
+            var e = Assert.Throws<OAuthException>(() => CallCloudGateway(context, new CompanyFileStsService(), "no user"));
+
+            Assert.Equal(new object[] { "invalid_grant", System.Net.HttpStatusCode.BadRequest }, new object[] { e.ErrorCode, e.HttpStatusCode });
+        }
+
+        [Fact]
         public void TokenIsReusedThenRefreshedOnceNearExpiry()
         {
             var cache = new AuthenticationCache();

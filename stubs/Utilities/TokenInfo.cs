@@ -28,6 +28,8 @@ namespace VALNEVIK.Huxley.Utilities.OAuth
 
 namespace AR.Common.oAuth
 {
+    using System.Runtime.Serialization;
+
     public class AccessToken
     {
         public AccessToken(string sessionToken, DateTime expiryUtc)
@@ -46,6 +48,8 @@ namespace AR.Common.oAuth
         }
     }
 
+    /// <summary>Serializable, so that it crosses a library proxy as itself.</summary>
+    [Serializable]
     public class OAuthException : Exception
     {
         public OAuthException(string errorCode, string message, System.Net.HttpStatusCode? httpStatusCode = null, Exception innerException = null)
@@ -53,6 +57,20 @@ namespace AR.Common.oAuth
         {
             ErrorCode = errorCode;
             HttpStatusCode = httpStatusCode;
+        }
+
+        protected OAuthException(SerializationInfo info, StreamingContext context)
+            : base(info, context)
+        {
+            ErrorCode = info.GetString(nameof(ErrorCode));
+            HttpStatusCode = (System.Net.HttpStatusCode?)info.GetValue(nameof(HttpStatusCode), typeof(System.Net.HttpStatusCode?));
+        }
+
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+            info.AddValue(nameof(ErrorCode), ErrorCode);
+            info.AddValue(nameof(HttpStatusCode), HttpStatusCode, typeof(System.Net.HttpStatusCode?));
         }
 
         public string ErrorCode { get; }
