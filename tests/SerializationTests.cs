@@ -112,9 +112,12 @@ namespace VALNEVIK.Huxley.ServiceModel.Tests
             var invoice = (Invoice)serializer.Deserialize<object>(serializer.Serialize(new Invoice { Number = 9 }));
             var view = serializer.Deserialize<ICustomerView>("{\"Name\":\"Ann\",\"Age\":42}");
 
+            var json = serializer.Serialize(view);
+            var again = serializer.Deserialize<ICustomerView>(json);
+
             Assert.Equal(9, invoice.Number);
-            Assert.Equal("Ann", view.Name);
-            Assert.Equal(42, view.Age);
+            Assert.Equal(new[] { "$type", "Name", "Age" }, Newtonsoft.Json.Linq.JObject.Parse(json).Properties().Select(p => p.Name));
+            Assert.Equal(new object[] { "Ann", 42 }, new object[] { again.Name, again.Age });
         }
 
         [Fact]
