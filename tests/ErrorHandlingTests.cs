@@ -48,12 +48,8 @@ namespace VALNEVIK.Huxley.ServiceModel.Tests
         }
 
         [Fact]
-        public void FaultExceptionIsLeftAloneAndNotHandled()
+        public void FaultExceptionIsNotHandled()
         {
-            Message fault = null;
-            _errorHandler.ProvideFault(new FaultException("refused"), MessageVersion.Soap11, ref fault);
-
-            Assert.Null(fault);
             Assert.False(_errorHandler.HandleError(new FaultException("refused")));
             Assert.True(_errorHandler.HandleError(new InvalidOperationException()));
         }

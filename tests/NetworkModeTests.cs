@@ -65,6 +65,17 @@ namespace VALNEVIK.Huxley.ServiceModel.Tests
         }
 
         [Fact]
+        public void ServiceFaultExceptionReachesTheClientWithItsCodeAndReason()
+        {
+            using (var host = HostGateway())
+            {
+                var e = Assert.Throws<FaultException>(() => CreateProxy().Dispatch("refused"));
+
+                Assert.Equal(new[] { IdentityModel.FaultCodes.CompanyFileLoginFailed, "The company file password is wrong." }, new[] { e.Code.Name, e.Reason.ToString() });
+            }
+        }
+
+        [Fact]
         public void ProxyRecreatesItsChannelAfterItFaulted()
         {
             using (var host = HostGateway())

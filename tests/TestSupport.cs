@@ -33,7 +33,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Tests
         string Dispatch(string name);
     }
 
-    /// <summary>Records what each call received; "missing" is refused with a product exception.</summary>
+    /// <summary>Records what each call received; "missing" is refused with a product exception, "refused" with a sign-in fault.</summary>
     public class GatewayService : IGatewayService
     {
         public static readonly List<Dictionary<string, string>> Calls = new List<Dictionary<string, string>>();
@@ -70,6 +70,10 @@ namespace VALNEVIK.Huxley.ServiceModel.Tests
             if (name == "missing")
             {
                 throw new HuxleyDataNotFoundException("No record is named 'missing'.");
+            }
+            if (name == "refused")
+            {
+                throw new FaultException("The company file password is wrong.", new FaultCode(IdentityModel.FaultCodes.CompanyFileLoginFailed));
             }
             return "Hello, " + name;
         }

@@ -101,6 +101,12 @@ namespace VALNEVIK.Huxley.ServiceModel.ErrorHandling
                     error, new HuxleyNetDataContractSerializer());
                 fault = Message.CreateMessage(version, f, null);
             }
+            else if (error.GetType() == typeof(FaultException))
+            {
+                // Mono's WCF sends a plain FaultException as an internal error; its fault is built here, as .NET does.
+                var faultException = (FaultException)error;
+                fault = Message.CreateMessage(version, faultException.CreateMessageFault(), faultException.Action);
+            }
         }
 
         /// <summary>
