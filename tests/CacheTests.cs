@@ -66,6 +66,8 @@ namespace VALNEVIK.Huxley.ServiceModel.Tests
                 CompanyFileUsername = "Administrator", CompanyFilePassword = "file", IdentityProviderUrl = "http://localhost/Sts.svc"
             };
             var factory = new GatewayChannelFactory(new Uri("http://localhost:8080/"), context).Factory;
+            // Opening applies HuxleyEndpointBehavior and builds the federation binding's channel stack.
+            factory.Open();
             var credentials = factory.Endpoint.Behaviors.Find<CachedClientCredentials>();
             var binding = (CustomBinding<WS2007FederationHttpBinding>)factory.Endpoint.Binding;
             return new[]

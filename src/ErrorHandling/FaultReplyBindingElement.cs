@@ -24,11 +24,12 @@ namespace VALNEVIK.Huxley.ServiceModel.ErrorHandling
         }
 
         /// <summary>Puts the element on top of the endpoint's binding, before its channel factory
-        /// is built.</summary>
+        /// is built. A binding that cannot build request channels (the federation one, whose
+        /// channels are sessionful) is left as it is.</summary>
         public static void Apply(ServiceEndpoint endpoint)
         {
             var elements = endpoint.Binding.CreateBindingElements();
-            if (elements.Find<FaultReplyBindingElement>() != null)
+            if (elements.Find<FaultReplyBindingElement>() != null || !endpoint.Binding.CanBuildChannelFactory<IRequestChannel>())
             {
                 return;
             }
