@@ -42,6 +42,10 @@ namespace VALNEVIK.Huxley.ServiceModel.Tests
             {
                 throw new InvalidOperationException("The order is broken.");
             }
+            if (item == "refused")
+            {
+                throw new FaultException("The company file password is wrong.", new FaultCode(IdentityModel.FaultCodes.CompanyFileLoginFailed));
+            }
             return "Placed " + item;
         }
     }
@@ -115,6 +119,17 @@ namespace VALNEVIK.Huxley.ServiceModel.Tests
                     new[] { second.Severity, second.PropertyName, second.Code, second.Parameters, second.BusinessObject });
                 Assert.Equal("The order is broken.", other.Message);
                 Assert.NotNull(other.Data[ExceptionHandingClientMessageInspector.ArlCallTraceIdExceptionDataKey]);
+            });
+        }
+
+        [Fact]
+        public void ServiceFaultExceptionReachesTheTypedWireClientWithItsCodeAndReason()
+        {
+            WithOrdersService(orders =>
+            {
+                var e = Assert.Throws<FaultException>(() => orders.Place("refused"));
+
+                Assert.Equal(new[] { IdentityModel.FaultCodes.CompanyFileLoginFailed, "The company file password is wrong." }, new[] { e.Code.Name, e.Reason.ToString() });
             });
         }
 

@@ -216,6 +216,14 @@ namespace VALNEVIK.Huxley.ServiceModel.ErrorHandling
 
         public void ProvideFault(Exception error, MessageVersion version, ref Message fault)
         {
+            if (error != null && error.GetType() == typeof(FaultException))
+            {
+                // Mono's WCF sends a plain FaultException as an internal error; its fault is built here, as .NET does.
+                FaultException faultException = (FaultException)error;
+                fault = Message.CreateMessage(version, faultException.CreateMessageFault(), faultException.Action);
+                return;
+            }
+
             if (error == null || error is FaultException)
             {
                 return;
