@@ -27,10 +27,10 @@ namespace VALNEVIK.Huxley.ServiceModel
             lock (_lock)
             {
                 // The cache key falls back to the signed-in user name when no company-file user
-                // name is set; the Set call below must use the same key.
+                // name is set, as sign-in does below; the Set call below must use the same key.
                 var (companyFileLoginSession, tokenInfo) = _authenticationCache
                     .GetCompanyFileLoginSession(cloudContext.CompanyFileId.Value,
-                        cloudContext.CompanyFileUsername ?? cloudContext.LoggedInMyUsername,
+                        string.IsNullOrEmpty(cloudContext.CompanyFileUsername) ? cloudContext.LoggedInMyUsername : cloudContext.CompanyFileUsername,
                         cloudContext.CompanyFilePassword);
 
                 // A missing cached token counts as a change, so a session cached without a token
@@ -69,7 +69,7 @@ namespace VALNEVIK.Huxley.ServiceModel
                 // The new token is stored with the session so the next call with the same token
                 // returns early.
                 _authenticationCache.Set(cloudContext.CompanyFileId.Value,
-                                         cloudContext.CompanyFileUsername ?? cloudContext.LoggedInMyUsername,
+                                         string.IsNullOrEmpty(cloudContext.CompanyFileUsername) ? cloudContext.LoggedInMyUsername : cloudContext.CompanyFileUsername,
                                          cloudContext.CompanyFilePassword,
                                          companyFileLoginSession.Value,
                                          oAuthTokenInfo);

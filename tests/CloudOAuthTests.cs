@@ -173,15 +173,21 @@ namespace VALNEVIK.Huxley.ServiceModel.Tests
             var identityContext = NewContext(context.CompanyFileId);
             identityContext.CompanyFileUsername = null;
             identityContext.LoggedInMyUsername = "ann@example.com";
+            var otherIdentityContext = NewContext(context.CompanyFileId);
+            otherIdentityContext.CompanyFileUsername = "";
+            otherIdentityContext.LoggedInMyUsername = "bob@example.com";
 
             var session = authenticator.Authenticate(token, context);
             Assert.Equal(session, authenticator.Authenticate(token, context));
             var identitySession = authenticator.Authenticate(token, identityContext);
+            identityContext.CompanyFileUsername = "";
+            Assert.Equal(identitySession, authenticator.Authenticate(token, identityContext));
+            Assert.NotEqual(identitySession, authenticator.Authenticate(token, otherIdentityContext));
             var refreshedSession = authenticator.Authenticate(new OAuthTokenInfo(new AccessToken("two", DateTime.UtcNow.AddHours(1)), true), context);
 
             Assert.NotEqual(session, identitySession);
             Assert.Equal(session, refreshedSession);
-            Assert.Equal(new[] { "Authenticate Administrator", "Dispose", "AuthenticateUsingMydot ann@example.com", "Dispose", "Refresh " + session, "Dispose" }, sts.Calls);
+            Assert.Equal(new[] { "Authenticate Administrator", "Dispose", "AuthenticateUsingMydot ann@example.com", "Dispose", "AuthenticateUsingMydot bob@example.com", "Dispose", "Refresh " + session, "Dispose" }, sts.Calls);
         }
 
         [Fact]
