@@ -112,7 +112,9 @@ namespace VALNEVIK.Huxley.ServiceModel
             this.ProductCode = (ProductCode)Enum.Parse(typeof(ProductCode), EnsureClaim(claims, "http://valnevik/ProductCode"));
             this.ProductLevel = (ProductLevel)Enum.Parse(typeof(ProductLevel), EnsureClaim(claims, "http://valnevik/ProductLevel"));
             this.UIAccessFlags = (UIAccessFlag)Enum.Parse(typeof(UIAccessFlag), EnsureClaim(claims, "http://valnevik/UIAccessFlags"));
-            this.UserAuthenticationId = EnsureGuidClaim(claims, "http://valnevik/UserAuthenticationId");
+            // A null id is written as an empty value by ToClaims, and read back as null.
+            this.UserAuthenticationId = EnsureClaim(claims, "http://valnevik/UserAuthenticationId") == string.Empty
+                ? (Guid?)null : EnsureGuidClaim(claims, "http://valnevik/UserAuthenticationId");
         }
 
         public IEnumerable<Claim> ToClaims(string issuerName)

@@ -52,7 +52,8 @@ namespace VALNEVIK.Huxley.ServiceModel.Tests
             Assert.Equal(new byte[16], read.FileKey);
 
             var noDataFile = new CompanyUserClaimsOAuth(Guid.NewGuid(), "Data Source=file.sdf", "ann", Guid.NewGuid(), Guid.NewGuid(), null, Created, this);
-            Assert.Null(new CompanyUserClaimsOAuth(noDataFile.ToClaims("issuer").ToList()).CompanyDataFileId);
+            var readNoDataFile = new CompanyUserClaimsOAuth(noDataFile.ToClaims("issuer").ToList());
+            Assert.Equal(new Guid?[] { null, null }, new[] { readNoDataFile.CompanyDataFileId, readNoDataFile.UserAuthenticationId });
 
             written.RemoveAll(c => c.ClaimType == "http://valnevik/UserName");
             Assert.Contains("http://valnevik/UserName", Assert.Throws<Exception>(() => new CompanyUserClaimsOAuth(written)).Message);
