@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.Remoting;
 using System.ServiceModel;
+using System.Threading.Tasks;
 using VALNEVIK.Huxley.API;
 using VALNEVIK.Huxley.ServiceModel.Behavior;
 using VALNEVIK.Huxley.ServiceModel.ErrorHandling;
@@ -73,6 +74,35 @@ namespace VALNEVIK.Huxley.ServiceModel.Tests
 
                 Assert.Equal(new[] { IdentityModel.FaultCodes.CompanyFileLoginFailed, "The company file password is wrong." }, new[] { e.Code.Name, e.Reason.ToString() });
             }
+        }
+
+        /// <summary>Looks, while it configures its channel factory, for what another thread gets.</summary>
+        private class WatchedChannelFactory : HuxleyChannelFactory
+        {
+            public ChannelFactory SeenByAnotherThread;
+
+            public WatchedChannelFactory(NetworkContext context)
+                : base(new Uri("http://localhost/"), typeof(IGatewayService), null, context, ConfigurationHelper.Instance)
+            {
+            }
+
+            public ChannelFactory Configured => ChannelFactory;
+
+            protected override void ConfigureChannelFactory(ChannelFactory cf)
+            {
+                var other = Task.Run(() => ChannelFactory);
+                SeenByAnotherThread = other.Wait(500) ? other.Result : null;
+                base.ConfigureChannelFactory(cf);
+            }
+        }
+
+        [Fact]
+        public void ChannelFactoryReachesNoOtherThreadBeforeItIsConfigured()
+        {
+            var factory = new WatchedChannelFactory(_context);
+
+            Assert.Contains(factory.Configured.Endpoint.Behaviors, b => b is HuxleyEndpointBehavior);
+            Assert.Null(factory.SeenByAnotherThread);
         }
 
         [Fact]

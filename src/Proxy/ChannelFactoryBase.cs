@@ -34,9 +34,11 @@ namespace VALNEVIK.Huxley.ServiceModel.Proxy
                     {
                         if (channelFactory == null)
                         {
-                            channelFactory = GetChannelFactory();
-                            channelFactory.Faulted += (sender, e) => Faulted?.Invoke(this, e);
-                            ConfigureChannelFactory(channelFactory);
+                            // Other threads see the factory only once it is configured.
+                            var factory = GetChannelFactory();
+                            factory.Faulted += (sender, e) => Faulted?.Invoke(this, e);
+                            ConfigureChannelFactory(factory);
+                            channelFactory = factory;
                         }
                     }
                 }
