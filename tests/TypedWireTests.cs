@@ -163,7 +163,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Tests
         }
 
         [Fact]
-        public void FaultMapperKeepsOnlySimpleParametersAndLoadableBusinessObjects()
+        public void FaultMapperKeepsOnlySimpleParametersAndBusinessObjectsOfLoadedAssemblies()
         {
             var empty = TypedWireValidationFaultMapper.FromFaultDetail(
                 TypedWireValidationFaultMapper.ToFaultDetail(new HuxleyValidationException(new IValidationResult[0], "none")));
@@ -174,10 +174,13 @@ namespace VALNEVIK.Huxley.ServiceModel.Tests
             detail.Results[0].BusinessObjectTypeName = "No.Such.Type, No.Such.Assembly";
 
             var result = TypedWireValidationFaultMapper.FromFaultDetail(detail).ValidationResults.Single();
+            detail.Results[0].BusinessObjectTypeName = "Microsoft.VisualBasic.Collection, Microsoft.VisualBasic, Version=10.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a";
+            var notLoaded = TypedWireValidationFaultMapper.FromFaultDetail(detail).ValidationResults.Single();
 
             Assert.Empty(empty.ValidationResults);
             Assert.Equal(new[] { null, "1.5", null }, detail.Results[0].Parameters);
             Assert.Null(result.BusinessObject);
+            Assert.Null(notLoaded.BusinessObject);
         }
     }
 }

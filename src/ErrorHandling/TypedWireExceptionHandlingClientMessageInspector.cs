@@ -381,7 +381,9 @@ namespace VALNEVIK.Huxley.ServiceModel.ErrorHandling
 
             try
             {
-                Type entityType = Type.GetType(assemblyQualifiedName, throwOnError: false);
+                // Only the client's own loaded assemblies are searched; none is loaded by name from the reply.
+                Type entityType = Type.GetType(assemblyQualifiedName,
+                    name => AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.FullName == name.FullName), null, throwOnError: false);
                 if (entityType == null || entityType.IsAbstract || entityType.IsInterface)
                 {
                     return null;
