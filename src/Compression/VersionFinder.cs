@@ -14,7 +14,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Compression
         {
             var version = assembly.GetName().Version;
             return string.Format("{0}.{1}.{2}.{3}", version.Major, version.Minor, version.Build,
-                                     version.MinorRevision);
+                                     version.Revision);
         }
     }
 }
