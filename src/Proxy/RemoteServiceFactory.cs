@@ -42,7 +42,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Proxy
 				throw new ArgumentNullException("serviceInterfaceType");
 			}
 			
-            if (!serviceInterfaceType.GetCustomAttributes(typeof(ServiceContractAttribute), false).Any() && serviceImplementorType != null && !serviceImplementorType.GetCustomAttributes(typeof(ServiceContractAttribute), false).Any())
+            if (!serviceInterfaceType.GetCustomAttributes(typeof(ServiceContractAttribute), false).Any() && (serviceImplementorType == null || !serviceImplementorType.GetCustomAttributes(typeof(ServiceContractAttribute), false).Any()))
             {
                 throw new InvalidOperationException("Neither service contract interface or its implementor is marked with a [ServiceContract] attribute.");
             }
