@@ -27,10 +27,14 @@ namespace VALNEVIK.Huxley.ServiceModel.TokenCache
 		public static void ReinitialiseTokenCaches()
 		{
 			_logger.Information("ReInitializing all token caches");
+			// Each cache is reset under the lock that a token fetch takes on it.
 			_securityTokenCaches.Values.ForEach(v =>
 			{
-				v.IsInitialised = false;
-				v.Token = null;
+				lock (v)
+				{
+					v.IsInitialised = false;
+					v.Token = null;
+				}
 			});
 		}
 
@@ -40,8 +44,11 @@ namespace VALNEVIK.Huxley.ServiceModel.TokenCache
 			if (_securityTokenCaches.TryGetValue(cacheIdentifier, out tokenCache))
 			{
 				_logger.Information("Remove token cache for cache key: {0}", cacheIdentifier);
-				tokenCache.IsInitialised = false;
-				tokenCache.Token = null;
+				lock (tokenCache)
+				{
+					tokenCache.IsInitialised = false;
+					tokenCache.Token = null;
+				}
 			}
 		}
 
