@@ -45,6 +45,12 @@ namespace VALNEVIK.Huxley.ServiceModel.Proxy
 		{
             lock (lockObject)
             {
+                // Another thread may already have replaced the faulted proxy; a healthy one is kept.
+                if (abortCurrentTransparentProxy && this.transparentProxy != null && this.transparentProxy.State != CommunicationState.Faulted)
+                {
+                    return;
+                }
+
                 if (abortCurrentTransparentProxy && this.transparentProxy != null)
                 {
                     this.transparentProxy.Abort();
@@ -64,7 +70,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Proxy
 
 		private void TransparentProxyFaulted(object sender, EventArgs e)
 		{
-			if (this.recreateProxyRetries-- > 0)
+			if (System.Threading.Interlocked.Decrement(ref this.recreateProxyRetries) >= 0)
 				this.CreateProxies(true);
 		}
 
