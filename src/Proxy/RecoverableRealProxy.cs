@@ -45,14 +45,14 @@ namespace VALNEVIK.Huxley.ServiceModel.Proxy
 		{
             lock (lockObject)
             {
-                // Another thread may already have replaced the faulted proxy; a healthy one is kept.
-                if (abortCurrentTransparentProxy && this.transparentProxy != null && this.transparentProxy.State != CommunicationState.Faulted)
-                {
-                    return;
-                }
-
                 if (abortCurrentTransparentProxy && this.transparentProxy != null)
                 {
+                    // Another thread may already have replaced the faulted proxy; a healthy one is kept.
+                    if (this.transparentProxy.State != CommunicationState.Faulted)
+                    {
+                        return;
+                    }
+
                     this.transparentProxy.Abort();
                     this.transparentProxy.Faulted -= this.TransparentProxyFaulted;
                 }
