@@ -56,12 +56,12 @@ namespace VALNEVIK.Huxley.ServiceModel
             request.SetAuthorizationBearerHeader(myUserAccessToken);
 
             // Authenticate to Company File.
-            var cfpLoginSession = _cfAuthenticator.Authenticate(tokenInfo, _cloudContext);
+            var companyFileLoginSession = _cfAuthenticator.Authenticate(tokenInfo, _cloudContext);
 
             // These headers are set after the session call, so a failed company-file sign-in sends
             // nothing.
             request.SetHttpHeader("x-myobarl-cfid", _cloudContext.CompanyFileId.ToString());
-            request.SetHttpHeader("x-myobarl-cflsid", cfpLoginSession.ToString());
+            request.SetHttpHeader("x-myobarl-cflsid", companyFileLoginSession.ToString());
 
             return null;
         }

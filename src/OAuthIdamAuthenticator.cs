@@ -8,7 +8,7 @@ namespace VALNEVIK.Huxley.ServiceModel
 {
     public class OAuthIdamAuthenticator : IOAuthIdamAuthenticator
     {
-        private readonly IIdamClient _iIdamClient;
+        private readonly IIdamClient _idamClient;
         private readonly IAuthenticationCache _authenticationCache;
         private static readonly ILogger _logger = LogManager.GetCurrentClassLogger();
         private static readonly object Lock = new object();
@@ -16,7 +16,7 @@ namespace VALNEVIK.Huxley.ServiceModel
         public OAuthIdamAuthenticator(IAuthenticationCache authenticationCache, IIdamClient idamClient)
         {
             _authenticationCache = authenticationCache;
-            _iIdamClient = idamClient;
+            _idamClient = idamClient;
         }
 
         /// <summary>
@@ -27,7 +27,7 @@ namespace VALNEVIK.Huxley.ServiceModel
         {
             try
             {
-                return _iIdamClient.GetTokenInfo();
+                return _idamClient.GetTokenInfo();
             }
             catch (OAuthException ex)
             {

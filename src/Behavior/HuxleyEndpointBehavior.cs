@@ -68,10 +68,10 @@ namespace VALNEVIK.Huxley.ServiceModel.Behavior
 
                     // The message inspector gets its own OAuthIdamAuthenticator, separate from the
                     // one captured by the sign-in client.
-                    var oAuthIdamAuthenticator2 =
+                    var inspectorOAuthIdamAuthenticator =
                         new OAuthIdamAuthenticator(AuthenticationCache.Instance, IdamClient.Instance);
                     clientRuntime.MessageInspectors.Add(new HuxleyOAuthMessageInspector(cloudContext,
-                        oAuthAuthenticator, companyFileAuthenticator, oAuthIdamAuthenticator2));
+                        oAuthAuthenticator, companyFileAuthenticator, inspectorOAuthIdamAuthenticator));
                 }
             }
 

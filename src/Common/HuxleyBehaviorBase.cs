@@ -14,14 +14,14 @@ namespace VALNEVIK.Huxley.ServiceModel.Common
             {
                 throw new ArgumentNullException();
             }
-            foreach (var ed in endpoint.Contract.Operations)
+            foreach (var operation in endpoint.Contract.Operations)
             {
-                var operationBehavior = ed.Behaviors.Find<DataContractSerializerOperationBehavior>();
+                var operationBehavior = operation.Behaviors.Find<DataContractSerializerOperationBehavior>();
                 // Mono's operations carry none until one is added; there it goes at the end.
-                var index = operationBehavior == null ? ed.Behaviors.Count : ed.Behaviors.IndexOf(operationBehavior);
-                if (operationBehavior != null) ed.Behaviors.Remove(operationBehavior);
-                operationBehavior = new NetDataContractSerializerOperationBehavior(ed);
-                ed.Behaviors.Insert(index, operationBehavior);
+                var index = operationBehavior == null ? operation.Behaviors.Count : operation.Behaviors.IndexOf(operationBehavior);
+                if (operationBehavior != null) operation.Behaviors.Remove(operationBehavior);
+                operationBehavior = new NetDataContractSerializerOperationBehavior(operation);
+                operation.Behaviors.Insert(index, operationBehavior);
                 operationBehavior.MaxItemsInObjectGraph = int.MaxValue;
             }
         }

@@ -15,10 +15,9 @@ namespace VALNEVIK.Huxley.ServiceModel.Compression
             if (ignoreShortElements)
             {
                 // This is used to ignore small elements in xml documents and not bother to compress them.
-                var adj = new AttributeTwoWayMap();
-                var attr = adj.GetReverseList().OrderBy(s => s.Key.Length);
-                var top = attr.First();
-                startAt = top.Key.Length;
+                var attributeMap = new AttributeTwoWayMap();
+                var shortestEntry = attributeMap.GetReverseList().OrderBy(s => s.Key.Length).First();
+                startAt = shortestEntry.Key.Length;
             }
 
             var end = false;

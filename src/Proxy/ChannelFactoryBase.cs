@@ -146,8 +146,8 @@ namespace VALNEVIK.Huxley.ServiceModel.Proxy
             {
                 if (cloudContext.CompanyFileId != null)
                 {
-                    var strLoginSessionId = cloudContext.LoginSessionId.HasValue ? cloudContext.LoginSessionId.Value.ToString() : string.Empty;
-                    ClaimConstants.AddRequestParameters(binding.InnerBinding, cloudContext.CompanyFileId.Value, cloudContext.CompanyFileUsername, cloudContext.CompanyFilePassword, strLoginSessionId, cloudContext.MyUserId.Value, cloudContext.ApplicationLicenceXml);
+                    var loginSessionId = cloudContext.LoginSessionId.HasValue ? cloudContext.LoginSessionId.Value.ToString() : string.Empty;
+                    ClaimConstants.AddRequestParameters(binding.InnerBinding, cloudContext.CompanyFileId.Value, cloudContext.CompanyFileUsername, cloudContext.CompanyFilePassword, loginSessionId, cloudContext.MyUserId.Value, cloudContext.ApplicationLicenceXml);
                 }
             }
 

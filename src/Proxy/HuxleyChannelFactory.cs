@@ -42,9 +42,9 @@ namespace VALNEVIK.Huxley.ServiceModel.Proxy
                 }
             }
 
-            var converter = Activator.CreateInstance(genericType, BindingHelper.Instance.CreateHuxleyClientBinding(valnevikIdentityProviderUrl, valnevikIdentityProviderCertificateString, ServiceContext), GetEndpointAddress());
+            var channelFactory = Activator.CreateInstance(genericType, BindingHelper.Instance.CreateHuxleyClientBinding(valnevikIdentityProviderUrl, valnevikIdentityProviderCertificateString, ServiceContext), GetEndpointAddress());
 
-            return (ChannelFactory)converter;
+            return (ChannelFactory)channelFactory;
         }
 
         protected override void ConfigureChannelFactory(ChannelFactory cf)

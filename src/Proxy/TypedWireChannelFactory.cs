@@ -42,8 +42,8 @@ namespace VALNEVIK.Huxley.ServiceModel.Proxy
             if (IsNetworkMode())
             {
                 var networkBinding = BindingHelper.Instance.CreateHuxleyClientBinding(webServiceBaseAddress.OriginalString, null, ServiceContext);
-                var networkConverter = Activator.CreateInstance(genericType, networkBinding, GetEndpointAddress());
-                return (ChannelFactory)networkConverter;
+                var networkChannelFactory = Activator.CreateInstance(genericType, networkBinding, GetEndpointAddress());
+                return (ChannelFactory)networkChannelFactory;
             }
 
             if (ServiceContext.Mode != TierMode.Cloud)
@@ -67,8 +67,8 @@ namespace VALNEVIK.Huxley.ServiceModel.Proxy
             var oAuthBindingHelper = new OAuthBindingHelper(BindingHelper.Instance.EnableCompression);
             var binding = oAuthBindingHelper.CreateHuxleyClientBinding(valnevikIdentityProviderUrl, cloudContext.IdentityProviderUrl);
 
-            var converter = Activator.CreateInstance(genericType, binding, GetEndpointAddress());
-            return (ChannelFactory)converter;
+            var channelFactory = Activator.CreateInstance(genericType, binding, GetEndpointAddress());
+            return (ChannelFactory)channelFactory;
         }
 
         protected override void ConfigureChannelFactory(ChannelFactory cf)
