@@ -1,6 +1,7 @@
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Dispatcher;
+using VALNEVIK.Huxley.ServiceModel.Common;
 using VALNEVIK.Huxley.ServiceModel.Compression;
 using VALNEVIK.Huxley.Utilities;
 using VALNEVIK.Huxley.Utilities.ServiceContext;
@@ -13,8 +14,6 @@ namespace VALNEVIK.Huxley.ServiceModel
     /// </summary>
     public class NetworkModeMessageInspector : IClientMessageInspector
     {
-        private const string HeaderNamespace = "http://schemas.valnevik.com/huxley/servicemessageheaders/2010/06/";
-
         readonly IServiceContext _serviceContext;
 
         public NetworkModeMessageInspector(IServiceContext serviceContext)
@@ -24,7 +23,7 @@ namespace VALNEVIK.Huxley.ServiceModel
 
         public object BeforeSendRequest(ref Message request, IClientChannel channel)
         {
-            AddHeader(request, "ClientTime", DateUtility.NowForClient());
+            AddHeader(request, HuxleyServiceMessageHeaders.ClientTimeZoneHeaderName, DateUtility.NowForClient());
 
             // Every other mode returns here, after sending only ClientTime.
             if (!BindingHelper.Instance.UseBasicHttpBinding && _serviceContext.Mode != TierMode.Network && !BindingHelper.Instance.IntegrationTestsInNetworkMode)
@@ -36,29 +35,27 @@ namespace VALNEVIK.Huxley.ServiceModel
             string databaseLibraryPath = System.Threading.Thread.GetData(System.Threading.Thread.GetNamedDataSlot("databaseName")) as string;
             // The cast throws if the context is not an INetworkContext in these modes.
             databaseLibraryPath = databaseLibraryPath ?? ((INetworkContext)_serviceContext).LibraryPath;
-            AddHeader(request, "CompanyFile", databaseLibraryPath);
+            AddHeader(request, HuxleyServiceMessageHeaders.CompanyFileMessageHeaderName, databaseLibraryPath);
 
-            if (_serviceContext is ICompanyFileContext)
+            if (_serviceContext is ICompanyFileContext companyFileContext)
             {
-                var networkContext = _serviceContext as ICompanyFileContext;
-
-                if (networkContext.LoginSessionId.HasValue)
+                if (companyFileContext.LoginSessionId.HasValue)
                 {
                     // No session header is sent when the id is null or Guid.Empty.
-                    if (networkContext.LoginSessionId.Value != System.Guid.Empty)
+                    if (companyFileContext.LoginSessionId.Value != System.Guid.Empty)
                     {
-                        AddHeader(request, "SessionToken",
-                            networkContext.LoginSessionId.ToString());
+                        AddHeader(request, HuxleyServiceMessageHeaders.SessionTokenHeaderName,
+                            companyFileContext.LoginSessionId.ToString());
                     }
                 }
             }
 
             // Add ApplicationLicenceXml value, use from _serviceContext.ApplicationLicenceXml unless thread data has different value
             string applicationLicenceXml = System.Threading.Thread.GetData(System.Threading.Thread.GetNamedDataSlot("applicationLicenceXml")) as string;
-            AddHeader(request, "ApplicationLicenceXml", applicationLicenceXml ?? _serviceContext.ApplicationLicenceXml);
+            AddHeader(request, HuxleyServiceMessageHeaders.ApplicationLicenceXmlHeaderName, applicationLicenceXml ?? _serviceContext.ApplicationLicenceXml);
 
             // Add ClientVersion value
-            AddHeader(request, "ClientVersion", _serviceContext.HuxleyVersion);
+            AddHeader(request, HuxleyServiceMessageHeaders.ApplicationVersionXmlHeaderName, _serviceContext.HuxleyVersion);
 
             return null;
         }
@@ -73,13 +70,13 @@ namespace VALNEVIK.Huxley.ServiceModel
         /// </summary>
         private static void AddHeader<T>(Message request, string headerName, T value)
         {
-            if (request.Headers.FindHeader(headerName, HeaderNamespace) >= 0)
+            if (request.Headers.FindHeader(headerName, HuxleyServiceMessageHeaders.Namespace) >= 0)
             {
                 // If the header already exists, don't replace it.
                 return;
             }
 
-            MessageHeader messageHeader = MessageHeader.CreateHeader(headerName, HeaderNamespace, value);
+            MessageHeader messageHeader = MessageHeader.CreateHeader(headerName, HuxleyServiceMessageHeaders.Namespace, value);
             request.Headers.Add(messageHeader);
         }
     }

@@ -108,7 +108,7 @@ namespace VALNEVIK.Huxley.ServiceModel.ErrorHandling
                     return null;
                 }
 
-                if (string.Equals(detailElementName, "TypedWireValidationFaultDetail", StringComparison.Ordinal))
+                if (string.Equals(detailElementName, TypedWireValidationFaultDetail.FaultDetailElementName, StringComparison.Ordinal))
                 {
                     Exception validationException = TryReadValidationFaultDetail(detailXml);
                     if (validationException != null)
