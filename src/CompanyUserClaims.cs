@@ -113,7 +113,7 @@ namespace VALNEVIK.Huxley.ServiceModel
 			CompanyFileLoginSession = EnsureGuidClaim(claims, CompanyFileClaimTypes.CompanyFileLoginSession.AsClaimTypeString());
 			FileKeyId = EnsureGuidClaim(claims, CompanyFileClaimTypes.FileKeyGuid.AsClaimTypeString());
 			FileKey = Convert.FromBase64String(EnsureClaim(claims, CompanyFileClaimTypes.FileKey.AsClaimTypeString()));
-			FileCreationDate = (DateTime.Parse(EnsureClaim(claims, CompanyFileClaimTypes.FileCreationDate.AsClaimTypeString()), null, DateTimeStyles.RoundtripKind));
+			FileCreationDate = DateTime.Parse(EnsureClaim(claims, CompanyFileClaimTypes.FileCreationDate.AsClaimTypeString()), null, DateTimeStyles.RoundtripKind);
 			ComplianceRegion = (ComplianceRegion)Enum.Parse(typeof(ComplianceRegion), EnsureClaim(claims, CompanyFileClaimTypes.ComplianceRegion.AsClaimTypeString()));
 			ProductCode = (ProductCode)Enum.Parse(typeof(ProductCode), EnsureClaim(claims, CompanyFileClaimTypes.ProductCode.AsClaimTypeString()));
 			ProductLevel = (ProductLevel)Enum.Parse(typeof(ProductLevel), EnsureClaim(claims, CompanyFileClaimTypes.ProductLevel.AsClaimTypeString()));

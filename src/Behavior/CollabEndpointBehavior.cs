@@ -63,8 +63,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Behavior
                 throw new ConfigurationErrorsException($"{nameof(valnevikIdentityProviderUrl)}");
             var oAuthClient = new ValnevikOAuthClient(valnevikIdentityProviderUrl, OAuthSettings.CompanyFile.ClientId,
                 OAuthSettings.CompanyFile.ClientSecret, OAuthSettings.CompanyFile.Scope);
-            var oAuthAuthenticator = new OAuthAuthenticator(AuthenticationCache.Instance, oAuthClient);
-            return oAuthAuthenticator;
+            return new OAuthAuthenticator(AuthenticationCache.Instance, oAuthClient);
         }
 
         public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)

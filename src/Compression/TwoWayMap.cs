@@ -77,10 +77,8 @@ namespace VALNEVIK.Huxley.ServiceModel.Compression
 
         protected override void PostProcessMaps()
         {
-            IEnumerable<KeyValuePair<string, string>> forwardList = GetForwardList();
-            _minForwardLength = forwardList.Min(c => c.Key.Length);
-            IEnumerable<KeyValuePair<string, string>> reverseList = GetReverseList();
-            _minReverseLength = reverseList.Min(c => c.Key.Length);
+            _minForwardLength = GetForwardList().Min(c => c.Key.Length);
+            _minReverseLength = GetReverseList().Min(c => c.Key.Length);
         }
     }
 }

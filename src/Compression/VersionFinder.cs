@@ -6,8 +6,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Compression
     {
         public static string GetAssemblyVersion()
         {
-            var stringVersion = Assembly.GetExecutingAssembly();
-            return GetAssemblyVersion(stringVersion);
+            return GetAssemblyVersion(Assembly.GetExecutingAssembly());
         }
 
         public static string GetAssemblyVersion(Assembly assembly)

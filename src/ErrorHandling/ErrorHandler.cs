@@ -80,11 +80,11 @@ namespace VALNEVIK.Huxley.ServiceModel.ErrorHandling
             if (sqlCEException != null)
             {
                 // Wrap the passed on exception with a SQLBusinessLayerException so that we know what has happened
-                if (error is HuxleyApplicationException)
+                if (error is HuxleyApplicationException applicationException)
                 {
                     HuxleySqlCeException sqlCeEx = new HuxleySqlCeException(sqlCEException);
                     error =
-                        new HuxleyDataException(((HuxleyApplicationException) error).ExceptionCode, sqlCeEx);
+                        new HuxleyDataException(applicationException.ExceptionCode, sqlCeEx);
                 }
                 else if (error is SD.LLBLGen.Pro.ORMSupportClasses.ORMException)
                 {

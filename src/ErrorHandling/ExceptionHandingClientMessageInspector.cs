@@ -35,7 +35,7 @@ namespace VALNEVIK.Huxley.ServiceModel.ErrorHandling
                 reply = buffer.CreateMessage();
 
                 object deserialisedObject = ReadFaultDetail(message);
-	            if (deserialisedObject is Exception)
+	            if (deserialisedObject is Exception exception)
 	            {
 					// When the server returns somethign unexpected, such as a File.NotFoundException from trying to
 					//   load a library, it would write an empty "detail" node and throw an error here.
@@ -47,8 +47,8 @@ namespace VALNEVIK.Huxley.ServiceModel.ErrorHandling
 						ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
 					}
 
-					AttachCallTraceId((Exception)deserialisedObject, correlationState);
-					ExceptionDispatchInfo.Capture((Exception)deserialisedObject).Throw();
+					AttachCallTraceId(exception, correlationState);
+					ExceptionDispatchInfo.Capture(exception).Throw();
 				}
             }
         }

@@ -82,13 +82,10 @@ namespace VALNEVIK.Huxley.ServiceModel.Proxy
                 this.CreateProxies(true);
             }
 
-            IMessage messageFromInvocation = null;
             lock (this.lockObject)
             {
-                messageFromInvocation = this.originalProxy.Invoke(msg);
+                return this.originalProxy.Invoke(msg);
             }
-
-            return messageFromInvocation;
         }
 
         [Conditional("DEBUG")]
