@@ -27,10 +27,11 @@ namespace VALNEVIK.Huxley.ServiceModel
             lock (_lock)
             {
                 // The cache key falls back to the signed-in user name when no company-file user
-                // name is set, as sign-in does below; the Set call below must use the same key.
+                // name is set, as sign-in does below; the Set call below uses the same key.
+                var cacheUsername = string.IsNullOrEmpty(cloudContext.CompanyFileUsername) ? cloudContext.LoggedInMyUsername : cloudContext.CompanyFileUsername;
                 var (companyFileLoginSession, tokenInfo) = _authenticationCache
                     .GetCompanyFileLoginSession(cloudContext.CompanyFileId.Value,
-                        string.IsNullOrEmpty(cloudContext.CompanyFileUsername) ? cloudContext.LoggedInMyUsername : cloudContext.CompanyFileUsername,
+                        cacheUsername,
                         cloudContext.CompanyFilePassword);
 
                 // A missing cached token counts as a change, so a session cached without a token
@@ -69,7 +70,7 @@ namespace VALNEVIK.Huxley.ServiceModel
                 // The new token is stored with the session so the next call with the same token
                 // returns early.
                 _authenticationCache.Set(cloudContext.CompanyFileId.Value,
-                                         string.IsNullOrEmpty(cloudContext.CompanyFileUsername) ? cloudContext.LoggedInMyUsername : cloudContext.CompanyFileUsername,
+                                         cacheUsername,
                                          cloudContext.CompanyFilePassword,
                                          companyFileLoginSession.Value,
                                          oAuthTokenInfo);
